@@ -1,0 +1,13 @@
+using Newtonsoft.Json;
+using Windows.Foundation.Metadata;
+
+namespace TheTribez_WinStoreUtils.NormerixFacebook
+{
+    /// <summary>
+    /// Empty type; it carries no data yet.
+    /// </summary>
+    internal sealed class NormerixUserInfo : INormerixUserInfoClass
+    {
+
+    }
+}
