@@ -6,7 +6,7 @@ using Newtonsoft.Json;
 namespace TheTribez_WinStoreUtils
 {
 
-    internal sealed class DateUtils2 : IDateUtilsClass
+    public sealed class DateUtils2 : IDateUtilsClass
     {
         private DateUtils2(){ }
         public static int GetDayOfWeekNummber()

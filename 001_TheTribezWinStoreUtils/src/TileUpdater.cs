@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 
 namespace TheTribez_WinStoreUtils
 {
-    internal sealed class TileUpdater : ILiveTilesBaseClass
+    public sealed class TileUpdater : ILiveTilesBaseClass
     {
         private const string taskName = "TheTribez_TilesUpdaterTask";
         private const string taskEntryPoint = "TilesUpdater.TheTribez_TilesUpdaterTask";

@@ -7,7 +7,7 @@ using Windows.UI.Notifications;
 
 namespace TilesUpdater
 {
-    internal sealed class TilesUpdateWorker : IBackgroundTask
+    public sealed class TilesUpdateWorker : IBackgroundTask
     {
         public static bool IsTilesPlatformAvailable()
         {

@@ -25,7 +25,7 @@ using winsdkfb.Graph;
 
 namespace TheTribez_WinStoreUtils.NormerixFacebook
 {
-	internal sealed class FacebookManager : INormerixFacebookBaseClass
+	public sealed class FacebookManager : INormerixFacebookBaseClass
 	{
 		private const string TokenIdStorageKey = "fbaccesstoken2";
 		private const string TokenDurationStorageKey = "fbexpires2";

@@ -3,11 +3,10 @@ using Windows.Foundation.Metadata;
 
 namespace TheTribez_WinStoreUtils.NormerixFacebook
 {
-    /// <summary>
-    /// Empty type; it carries no data yet.
-    /// </summary>
     internal sealed class NormerixUserInfo : INormerixUserInfoClass
     {
-
+        public string id;
+        public string name;
+        public NormerixPicture picture;
     }
 }

@@ -1,0 +1,10 @@
+namespace TheTribez_WinStoreUtils
+{
+    public interface IDateUtilsClass
+    {
+    }
+
+    public interface ILiveTilesBaseClass
+    {
+    }
+}
