@@ -11,7 +11,7 @@ namespace TheTribez_WinStoreUtils
     public sealed class TileUpdater : ILiveTilesBaseClass
     {
         private const string taskName = "TheTribez_TilesUpdaterTask";
-        private const string taskEntryPoint = "TilesUpdater.TheTribez_TilesUpdaterTask";
+        private const string taskEntryPoint = "TilesUpdater.TilesUpdateWorker";
         public static bool IsTilesPlatformAvailable()
         {
             try
