@@ -2,7 +2,6 @@
 // at "me", and the user accepts every dialog.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Windows.Foundation.Collections;
