@@ -40,6 +40,7 @@ public class FacebookTests
 		StartGame();
 	}
 
+	// A new start of the game: the manager's once-a-process set-up runs again.
 	private static void StartGame()
 	{
 		typeof(FacebookManager).GetField("initialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
