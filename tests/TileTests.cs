@@ -103,10 +103,10 @@ public class TileTests
 	}
 
 	[Fact]
-	public void AFirstNewVillagerCountOfZeroLeavesNewVillagersOut()
+	public void ALaterDueEntryAddsItsNewVillagersAfterAFirstOfZero()
 	{
 		Store(3, 10, "Villagers are free", new[] { -60, 1, 0 }, new[] { -5, 2, 5 });
 		TilesUpdateWorker.UpdateTiles();
-		Assert.Contains("<text id=\"1\">6/10</text>", Tile.ShownXml);
+		Assert.Contains("<text id=\"1\">11/15</text>", Tile.ShownXml);
 	}
 }

@@ -87,10 +87,9 @@ namespace TilesUpdater
                         }
                         freeHumans += countOnHumans[i];
 
-                        // Only the first entry decides whether new villagers are added at all.
-                        // When it is positive, each due entry raises both the free and the total
+                        // Each due entry that adds villagers raises both the free and the total
                         // counts.
-                        if (newcountOnHumans[0] > 0)
+                        if (newcountOnHumans[i] > 0)
                         {
                             freeHumans += newcountOnHumans[i];
                             totalHumans += newcountOnHumans[i];
