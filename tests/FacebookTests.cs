@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using Newtonsoft.Json;
 using TheTribez_WinStoreUtils.NormerixFacebook;
 using Windows.Storage;
@@ -54,6 +55,20 @@ public class FacebookTests
 		values["fbaccesstoken2"] = "stored-token";
 		values["fbexpires2"] = DateTimeOffset.Now.AddDays(30).ToString();
 		manager.AuthenticateAsync();
+	}
+
+	[DllImport("libc")]
+	private static extern int readlink(string path, byte[] target, int size);
+
+	// The files that the process still holds open, as Linux lists them.
+	private static string[] OpenFiles()
+	{
+		return Directory.GetFiles("/proc/self/fd").Select(fd =>
+		{
+			var target = new byte[4096];
+			int length = readlink(fd, target, target.Length);
+			return length < 0 ? "" : System.Text.Encoding.UTF8.GetString(target, 0, length);
+		}).ToArray();
 	}
 
 	private FacebookCall Received(string kind)
@@ -224,6 +239,7 @@ public class FacebookTests
 		var jpeg = (byte[])photo.Parameters["source"];
 		Assert.Equal(new byte[] { 0xFF, 0xD8 }, jpeg.Take(2));
 		Assert.False(File.Exists(Path.Combine("LocalState", "fbscreen.jpg")));
+		Assert.DoesNotContain(OpenFiles(), file => file.Contains("fbscreen.jpg"));
 	}
 
 	[Fact]

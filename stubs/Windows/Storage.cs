@@ -106,7 +106,8 @@ namespace Windows.Storage
 
 namespace Windows.Storage.Streams
 {
-	public interface IRandomAccessStream
+	// Closed through IDisposable, as the Windows Runtime's streams are in .NET.
+	public interface IRandomAccessStream : System.IDisposable
 	{
 		// The .NET stream over the file, as System.IO's AsStream gives it on Windows.
 		Stream AsStream();
@@ -128,6 +129,11 @@ namespace Windows.Storage.Streams
 		public Stream AsStream()
 		{
 			return stream;
+		}
+
+		public void Dispose()
+		{
+			stream.Dispose();
 		}
 	}
 }

@@ -558,6 +558,7 @@ namespace TheTribez_WinStoreUtils.NormerixFacebook
 				var bitmapEncoder = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, ras);
 				bitmapEncoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore, (uint)width, (uint)height, dpi, dpi, data);
 				await bitmapEncoder.FlushAsync();
+				ras.Dispose();
 
 				PublishPictureAsync(file, message, groupId);
 				file = null;
