@@ -600,6 +600,7 @@ namespace TheTribez_WinStoreUtils.NormerixFacebook
 
 					var x = r.Succeeded;
 				}
+				filestream?.Dispose();
 				await imageFile.DeleteAsync();
 
 				filestream = null;
