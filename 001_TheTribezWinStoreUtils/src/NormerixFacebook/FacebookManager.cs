@@ -735,6 +735,9 @@ namespace TheTribez_WinStoreUtils.NormerixFacebook
 				}
 				catch(Exception)
 				{
+					FriendsDataEventArgs data = new FriendsDataEventArgs();
+					data.Count = 0;
+					EventRegistrationTokenTable<TypedEventHandler<FacebookEventReceiver, FriendsDataEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref requestWithMessageDataTable).InvocationList?.Invoke(null, data);
 				}
 			});
 		}
