@@ -27,8 +27,8 @@ namespace TheTribez_WinStoreUtils.NormerixFacebook
 {
 	public sealed class FacebookManager : INormerixFacebookBaseClass
 	{
-		private const string TokenIdStorageKey = "fbaccesstoken2";
-		private const string TokenDurationStorageKey = "fbexpires2";
+		private const string AccessTokenStorageKey = "fbaccesstoken2";
+		private const string TokenExpirationStorageKey = "fbexpires2";
 
 		private const string FacebookNamespace = "thetribez";
 		private const string ApplicationId = "YOUR_FACEBOOK_APP_ID";
@@ -227,7 +227,7 @@ namespace TheTribez_WinStoreUtils.NormerixFacebook
 		public bool IsConnected()
 		{
 			FBSession s = FBSession.ActiveSession;
-			if(!s.LoggedIn && ApplicationData.Current.LocalSettings.Values.ContainsKey(TokenIdStorageKey) && ApplicationData.Current.LocalSettings.Values.ContainsKey(TokenDurationStorageKey))
+			if(!s.LoggedIn && ApplicationData.Current.LocalSettings.Values.ContainsKey(AccessTokenStorageKey) && ApplicationData.Current.LocalSettings.Values.ContainsKey(TokenExpirationStorageKey))
 			{
 				return true;
 			}
@@ -242,9 +242,9 @@ namespace TheTribez_WinStoreUtils.NormerixFacebook
 				return s.AccessTokenData.AccessToken;
 			}
 			var localSettings = ApplicationData.Current.LocalSettings;
-			if(localSettings.Values.ContainsKey(TokenIdStorageKey) && localSettings.Values.ContainsKey(TokenDurationStorageKey))
+			if(localSettings.Values.ContainsKey(AccessTokenStorageKey) && localSettings.Values.ContainsKey(TokenExpirationStorageKey))
 			{
-				var token = ApplicationData.Current.LocalSettings.Values[TokenIdStorageKey] as string;
+				var token = ApplicationData.Current.LocalSettings.Values[AccessTokenStorageKey] as string;
 				if(token != null)
 					return token;
 			}
@@ -286,7 +286,7 @@ namespace TheTribez_WinStoreUtils.NormerixFacebook
 		public async void LogoutAsync()
 		{
 			await FBSession.ActiveSession.LogoutAsync();
-			ApplicationData.Current.LocalSettings.Values.Remove(TokenIdStorageKey);
+			ApplicationData.Current.LocalSettings.Values.Remove(AccessTokenStorageKey);
 			initialized = false;
 			InitializeFBSession();
 			EventRegistrationTokenTable<TypedEventHandler<FacebookEventReceiver, object>>.GetOrCreateEventRegistrationTokenTable(ref onDisconnectedTable).InvocationList?.Invoke(null, null);
@@ -318,16 +318,16 @@ namespace TheTribez_WinStoreUtils.NormerixFacebook
 					FBResult loginResult = await s.LoginAsync(new FBPermissions(Permissions.Split(new[] { ',' }).ToList()), SessionLoginBehavior.DefaultOrdering);
 					if(loginResult.Succeeded)
 					{
-						string oldToken = ApplicationData.Current.LocalSettings.Values.ContainsKey(TokenIdStorageKey) ? ApplicationData.Current.LocalSettings.Values[TokenIdStorageKey].ToString() : String.Empty;
-						string oldDuration = ApplicationData.Current.LocalSettings.Values.ContainsKey(TokenDurationStorageKey) ? ApplicationData.Current.LocalSettings.Values[TokenDurationStorageKey].ToString() : String.Empty;
-						TokenInfo2 ws = new TokenInfo2();
+						string oldToken = ApplicationData.Current.LocalSettings.Values.ContainsKey(AccessTokenStorageKey) ? ApplicationData.Current.LocalSettings.Values[AccessTokenStorageKey].ToString() : String.Empty;
+						string oldExpiration = ApplicationData.Current.LocalSettings.Values.ContainsKey(TokenExpirationStorageKey) ? ApplicationData.Current.LocalSettings.Values[TokenExpirationStorageKey].ToString() : String.Empty;
+						TokenInfo2 tokenInfo = new TokenInfo2();
 						bool keepStoredToken = false;
 						DateTime d;
-						if(!String.IsNullOrEmpty(oldToken) && !String.IsNullOrEmpty(oldDuration))
+						if(!String.IsNullOrEmpty(oldToken) && !String.IsNullOrEmpty(oldExpiration))
 						{
-							if(!String.IsNullOrEmpty(oldDuration))
+							if(!String.IsNullOrEmpty(oldExpiration))
 							{
-								d = DateTime.Parse(oldDuration);
+								d = DateTime.Parse(oldExpiration);
 								TimeSpan remaining = d.Subtract(DateTime.Now);
 								if(remaining.TotalDays > 1)
 									keepStoredToken = true;
@@ -335,7 +335,7 @@ namespace TheTribez_WinStoreUtils.NormerixFacebook
 						}
 						if(keepStoredToken)
 						{
-							s.AccessTokenData = new FBAccessTokenData(oldToken, new DateTimeOffset(DateTime.Parse(oldDuration)));
+							s.AccessTokenData = new FBAccessTokenData(oldToken, new DateTimeOffset(DateTime.Parse(oldExpiration)));
 						}
 						else
 						{
@@ -344,16 +344,16 @@ namespace TheTribez_WinStoreUtils.NormerixFacebook
 							{
 								using(var response = await httpClient.GetAsync(new Uri(url)))
 								{
-									ws = JsonConvert.DeserializeObject<TokenInfo2>(await response.Content.ReadAsStringAsync());
+									tokenInfo = JsonConvert.DeserializeObject<TokenInfo2>(await response.Content.ReadAsStringAsync());
 								}
 							}
-							if(ws.IsTokenInfoCorrected())
+							if(tokenInfo.IsTokenInfoCorrected())
 							{
-								s.AccessTokenData = new FBAccessTokenData(ws.AccessToken, new DateTimeOffset(DateTime.Now.AddSeconds(ws.Expires)));
+								s.AccessTokenData = new FBAccessTokenData(tokenInfo.AccessToken, new DateTimeOffset(DateTime.Now.AddSeconds(tokenInfo.Expires)));
 							}
 
-							ApplicationData.Current.LocalSettings.Values[TokenIdStorageKey] = s.AccessTokenData.AccessToken;
-							ApplicationData.Current.LocalSettings.Values[TokenDurationStorageKey] = s.AccessTokenData.ExpirationDate.ToString();
+							ApplicationData.Current.LocalSettings.Values[AccessTokenStorageKey] = s.AccessTokenData.AccessToken;
+							ApplicationData.Current.LocalSettings.Values[TokenExpirationStorageKey] = s.AccessTokenData.ExpirationDate.ToString();
 						}
 						EventRegistrationTokenTable<TypedEventHandler<FacebookEventReceiver, object>>.GetOrCreateEventRegistrationTokenTable(ref onConnectedTable).InvocationList?.Invoke(null, null);
 					}
