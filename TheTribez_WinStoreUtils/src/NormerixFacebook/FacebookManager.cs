@@ -507,8 +507,7 @@ namespace TheTribez_WinStoreUtils.NormerixFacebook
 						}
 						if(amount > 0)
 							parameters.Add("amount", amount.ToString());
-						var r = await new FBSingleValue("/" + user.Id + "/" + fbnamespace + ":" + action_utf8, parameters, new FBJsonClassFactory(winsdkfb.Graph.FBAppRequest.FromJson)).PostAsync();
-						var x = r.Succeeded;
+						await new FBSingleValue("/" + user.Id + "/" + fbnamespace + ":" + action_utf8, parameters, new FBJsonClassFactory(winsdkfb.Graph.FBAppRequest.FromJson)).PostAsync();
 					}
 				}
 				catch(Exception)
@@ -537,8 +536,7 @@ namespace TheTribez_WinStoreUtils.NormerixFacebook
 						if(link_utf8.Length > 0)
 							params_utf8.Add("link", link_utf8);
 
-						var dialogResult = await FBSession.ActiveSession.ShowFeedDialogAsync(params_utf8);
-						var x = dialogResult.Succeeded;
+						await FBSession.ActiveSession.ShowFeedDialogAsync(params_utf8);
 					}
 				}
 				catch(Exception ex)
@@ -561,7 +559,6 @@ namespace TheTribez_WinStoreUtils.NormerixFacebook
 				ras.Dispose();
 
 				PublishPictureAsync(file, message, groupId);
-				file = null;
 			}
 			catch(Exception ex)
 			{
@@ -596,14 +593,10 @@ namespace TheTribez_WinStoreUtils.NormerixFacebook
 					PropertySet p = new PropertySet();
 					p.Add("source", stream);
 					p.Add("message", message_utf8);
-					var r = await new FBSingleValue("/" + user.Id + "/photos", p, new FBJsonClassFactory(winsdkfb.Graph.FBAppRequest.FromJson)).PostAsync();
-
-					var x = r.Succeeded;
+					await new FBSingleValue("/" + user.Id + "/photos", p, new FBJsonClassFactory(winsdkfb.Graph.FBAppRequest.FromJson)).PostAsync();
 				}
 				filestream?.Dispose();
 				await imageFile.DeleteAsync();
-
-				filestream = null;
 			}
 			catch(Exception)
 			{
@@ -821,15 +814,13 @@ namespace TheTribez_WinStoreUtils.NormerixFacebook
 						p.Add("link", link);
 						p.Add("title", "The Tribez");
 						p.Add("description", "The Tribez page");
-						var r = await fb.ShowFeedDialogAsync(p);
-						var x = r.Succeeded;
+						await fb.ShowFeedDialogAsync(p);
 						if(!fb.LoggedIn)
 						{
 							initialized = false;
 							InitializeFBSession();
 						}
 					}
-					fb = null;
 				}
 				catch(Exception)
 				{
