@@ -22,7 +22,7 @@ namespace TheTribez_WinStoreUtils
             System.Globalization.Calendar cal = currentInfo.Calendar;
             // The week rule and first day come from the current culture, so the same date can give
             // different numbers on different machines.
-            return cal.GetWeekOfYear(currentTime, currentInfo.CalendarWeekRule, currentInfo.FirstDayOfWeek); ;
+            return cal.GetWeekOfYear(currentTime, currentInfo.CalendarWeekRule, currentInfo.FirstDayOfWeek);
         }
         public static  string JsonText([In] object doc) {
             return JsonConvert.SerializeObject(doc);

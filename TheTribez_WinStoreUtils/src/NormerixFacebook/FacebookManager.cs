@@ -484,7 +484,7 @@ namespace TheTribez_WinStoreUtils.NormerixFacebook
 						var params_utf8 = new Dictionary<string, object>();
 						params_utf8.Add("object", object_utf8);
 						params_utf8.Add("link", link_utf8);
-						params_utf8.							Add("picture", pictureUrl_utf8);
+						params_utf8.Add("picture", pictureUrl_utf8);
 						params_utf8.Add("caption", caption_utf8);
 						params_utf8.Add("description", description_utf8);
 						if(amount > 0)
@@ -579,7 +579,7 @@ namespace TheTribez_WinStoreUtils.NormerixFacebook
 						filestream = await imageFile.OpenReadAsync();
 						break;
 					}
-					catch(System.Exception ex)
+					catch(Exception ex)
 					{
 						Debug.WriteLine(ex.Message);
 					}
@@ -700,7 +700,7 @@ namespace TheTribez_WinStoreUtils.NormerixFacebook
 								to += ',';
 							to += fid;
 						}
-						Windows.Foundation.Collections.PropertySet p = new Windows.Foundation.Collections.PropertySet();
+						PropertySet p = new PropertySet();
 						p.Add("to", to);
 						p.Add("message", message);
 						FBResult r = await s.ShowRequestsDialogAsync(p);
