@@ -25,7 +25,7 @@ namespace TilesUpdater
         // IBackgroundTask
         public void Run(IBackgroundTaskInstance taskInstance)
         {
-            BackgroundTaskDeferral _deferral = taskInstance.GetDeferral();
+            BackgroundTaskDeferral deferral = taskInstance.GetDeferral();
 
             try
             {
@@ -35,7 +35,7 @@ namespace TilesUpdater
             {
             }
             // The deferral is completed even after an error, so the system can end the task.
-            _deferral.Complete();
+            deferral.Complete();
         }
 
         public static void UpdateTiles()
@@ -113,8 +113,8 @@ namespace TilesUpdater
 
                 XmlDocument content = new XmlDocument();
                 content.LoadXml(xml);
-                var updateTitles = new TileNotification(content);
-                TileUpdateManager.CreateTileUpdaterForApplication().Update(updateTitles);
+                var notification = new TileNotification(content);
+                TileUpdateManager.CreateTileUpdaterForApplication().Update(notification);
             }
             catch (Exception)
             {
