@@ -70,13 +70,13 @@ namespace TheTribez_WinStoreUtils
                             entry.Value.Unregister(true);
                         }
                     }
-                    var task = new BackgroundTaskBuilder();
-                    task.Name = taskName;
-                    task.TaskEntryPoint = taskEntryPoint;
+                    var builder = new BackgroundTaskBuilder();
+                    builder.Name = taskName;
+                    builder.TaskEntryPoint = taskEntryPoint;
                     // Fires every 15 minutes and repeats because oneShot is false; 15 is the
                     // smallest interval TimeTrigger accepts.
-                    task.SetTrigger(new TimeTrigger(15, false));
-                    task.Register();
+                    builder.SetTrigger(new TimeTrigger(15, false));
+                    builder.Register();
                 }
             }  catch (Exception) { }
         }

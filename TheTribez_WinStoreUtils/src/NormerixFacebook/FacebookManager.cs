@@ -868,10 +868,10 @@ namespace TheTribez_WinStoreUtils.NormerixFacebook
 			});
 		}
 
-		private string ToQueryString(Dictionary<string, object> nvc)
+		private string ToQueryString(Dictionary<string, object> values)
 		{
-			var array = (from key in nvc.Keys
-						 select string.Format("{0}={1}", WebUtility.UrlEncode(key), WebUtility.UrlEncode(nvc[key].ToString())))
+			var array = (from key in values.Keys
+						 select string.Format("{0}={1}", WebUtility.UrlEncode(key), WebUtility.UrlEncode(values[key].ToString())))
 				.ToArray();
 			return string.Join("&", array);
 		}
